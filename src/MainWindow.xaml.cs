@@ -1169,7 +1169,7 @@ public partial class MainWindow : Window
                 break;
             case Status.Online:
                 StatusDot.Fill = (Brush)FindResource("MintBrush");
-                StatusText.Text = "Online";
+                StatusText.Text = L.T("Online");
                 break;
             case Status.Offline:
                 StatusDot.Fill = (Brush)FindResource("AmberBrush");
@@ -1177,7 +1177,7 @@ public partial class MainWindow : Window
                 break;
             default:
                 StatusDot.Fill = (Brush)FindResource("BlueBrush");
-                StatusText.Text = "Conectando";
+                StatusText.Text = L.T("Conectando");
                 break;
         }
 
