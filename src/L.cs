@@ -3,9 +3,9 @@
  * rewrites text already on screen when the language changes. The language is resolved once, when
  * the class is first used, from a saved preference file or else the system UI culture. SetFromWeb
  * canonicalizes a requested language, saves it, and raises Changed only when it differs from the
- * current one. T and F look up a phrase in the table. Translate walks an element's logical tree
- * and remembers each control's Portuguese source text, so the same control can be switched between
- * languages any number of times.
+ * current one. T and F look up a phrase in the table. Translate, the WPF half in L.Translate.cs,
+ * walks an element's logical tree and remembers each control's Portuguese source text, so the same
+ * control can be switched between languages any number of times.
  */
 using System;
 using System.Collections.Generic;
