@@ -43,7 +43,7 @@ public partial class PrinterSettingsWindow : Window
         foreach (var p in windows)
             AddPrinter("win:" + p.Name, p.IsDefault ? p.Name + L.T(" (padrão do Windows)") : p.Name);
         foreach (var n in config.NetworkPrinters)
-            AddPrinter($"net:{n.Host}:{n.Port}", $"{L.T("Rede")} {n.Host}:{n.Port}");
+            AddNetwork(n.Host, n.Port);
         Select(PrinterList, config.PrinterId);
         if (status.Length == 0 && PrinterList.Items.Count == 0)
             status = L.T("Nenhuma impressora instalada. Instale o driver da impressora ou adicione uma impressora de rede.");
@@ -51,6 +51,8 @@ public partial class PrinterSettingsWindow : Window
     }
 
     void AddPrinter(string id, string text) => PrinterList.Items.Add(new ComboBoxItem { Tag = id, Content = text });
+
+    void AddNetwork(string host, int port) => AddPrinter($"net:{host}:{port}", $"{L.T("Rede")} {host}:{port}");
 
     static void Select(ComboBox box, string tag)
         => box.SelectedItem = box.Items.OfType<ComboBoxItem>().FirstOrDefault(i => i.Tag as string == tag);
@@ -89,7 +91,7 @@ public partial class PrinterSettingsWindow : Window
                 return;
             }
             config.NetworkPrinters.Add(new NetworkPrinter { Host = host, Port = port });
-            AddPrinter(id, $"{L.T("Rede")} {host}:{port}");
+            AddNetwork(host, port);
         }
         Select(PrinterList, id);
         StatusText.Text = L.T("Impressora de rede adicionada. Clique em Salvar.");
