@@ -166,15 +166,7 @@ public sealed class PrinterBridge
             throw new PrinterException("A impressora está ocupada com outro trabalho. Tente de novo.");
         try
         {
-            // SendRawToWindows blocks, so it runs on the thread pool.
-            if (kind == "windows")
-                await Task.Run(() => PrinterTransport.SendRawToWindows(value, bytes, $"Norsania - {job}"));
-            else
-            {
-                // o transporte de rede já verifica IP privado + porta no ponto exato que conecta
-                var sep = value.LastIndexOf(':');
-                await PrinterTransport.SendTcpAsync(value[..sep], int.Parse(value[(sep + 1)..]), bytes);
-            }
+            await PrinterTransport.SendAsync(kind, value, bytes, $"Norsania - {job}");
         }
         finally { jobs.Release(); }
         // A success reply is sent only after the transport has finished, and it reports the number

@@ -110,14 +110,8 @@ public partial class PrinterSettingsWindow : Window
         var bytes = TestReceipt(config);
         try
         {
-            // Same routes as PrinterBridge.PrintAsync, off the UI thread.
-            if (kind == "windows")
-                await Task.Run(() => PrinterTransport.SendRawToWindows(value, bytes, "Norsania - teste"));
-            else
-            {
-                var sep = value.LastIndexOf(':');
-                await Task.Run(() => PrinterTransport.SendTcpAsync(value[..sep], int.Parse(value[(sep + 1)..]), bytes));
-            }
+            // The same route as PrinterBridge.PrintAsync.
+            await PrinterTransport.SendAsync(kind, value, bytes, "Norsania - teste");
             StatusText.Text = L.T("Teste enviado. Se os acentos saírem errados, troque a página de código.");
         }
         catch (PrinterException ex)

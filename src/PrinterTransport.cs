@@ -42,6 +42,20 @@ public static class PrinterTransport
     /// Um comprovante é texto + alguns gráficos: qualquer coisa acima disso é erro ou abuso.
     public const int MaxBytes = 1024 * 1024;
 
+    /// Envia para um destino lido por PrinterTarget.TryParse: fila do Windows ou impressora de rede.
+    public static async Task SendAsync(string kind, string value, byte[] data, string jobName)
+    {
+        // SendRawToWindows blocks, so it runs on the thread pool.
+        if (kind == "windows")
+            await Task.Run(() => SendRawToWindows(value, data, jobName));
+        else
+        {
+            // o transporte de rede já verifica IP privado + porta no ponto exato que conecta
+            var sep = value.LastIndexOf(':');
+            await SendTcpAsync(value[..sep], int.Parse(value[(sep + 1)..]), data);
+        }
+    }
+
     // ---- Rede: porta 9100 -------------------------------------------------
 
     /// Envia os bytes crus para host:port de forma assíncrona. Falha com mensagem legível

@@ -204,7 +204,7 @@ int EnumPrinters(int flags, const char16_t *name, int level, unsigned char *pPri
     if (n < 0) n = 0;
 
     /* Entries first, back to back, then their strings in the same buffer. */
-    size_t needed = (size_t)n * sizeof(PRINTER_INFO_2);
+    size_t needed = 0;
     for (int pass = 0; pass < 2; pass++) {
         size_t at = (size_t)n * sizeof(PRINTER_INFO_2);
         for (int i = 0; i < n; i++) {
