@@ -59,10 +59,13 @@ public partial class PrinterSettingsWindow : Window
 
     static string Selected(ComboBox box) => (box.SelectedItem as ComboBoxItem)?.Tag as string ?? "";
 
-    /// <summary>Copies the form into the config.</summary>
+    /// <summary>
+    /// Copies the form into the config. With no printer selected (the saved one is not in the list,
+    /// or the list has not loaded yet) the saved printer stays.
+    /// </summary>
     void Apply()
     {
-        config.PrinterId = Selected(PrinterList);
+        config.PrinterId = Selected(PrinterList) is { Length: > 0 } printer ? printer : config.PrinterId;
         config.PaperWidth = Selected(PaperBox) == "58" ? 58 : 80;
         config.Font = Selected(FontBox) is { Length: > 0 } font ? font : "A";
         config.CodePage = Selected(CodePageBox) is { Length: > 0 } codePage ? codePage : "CP860";
