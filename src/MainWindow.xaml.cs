@@ -273,7 +273,7 @@ public partial class MainWindow : Window
     /// Runs only on the Web screen. HealthCheckAsync stops it for the length of each probe and
     /// restarts it, so probes never overlap.
     /// </summary>
-    readonly DispatcherTimer healthTimer = new() { Interval = TimeSpan.FromSeconds(15) };
+    readonly DispatcherTimer healthTimer = new() { Interval = TimeSpan.FromSeconds(HealthIntervalSeconds) };
     /// <summary>
     /// Hides the toast. ShowToast replaces its interval for each toast.
     /// </summary>
@@ -282,7 +282,7 @@ public partial class MainWindow : Window
     /// Runs only on the Web screen in store mode. Each tick is one cloud probe toward
     /// cloudOkRequired.
     /// </summary>
-    readonly DispatcherTimer cloudReturnTimer = new() { Interval = TimeSpan.FromSeconds(15) };
+    readonly DispatcherTimer cloudReturnTimer = new() { Interval = TimeSpan.FromSeconds(CloudReturnSeconds) };
 
     CoreWebView2? core;
     /// <summary>
@@ -1605,7 +1605,7 @@ public partial class MainWindow : Window
         {
             // Prefer the endpoint's own loopback address, but only when the
             // very same server identity answers there.
-            if (StoreTrust.TryLoopbackUrl(cached.Loopback ?? "http://127.0.0.1:5187/", out var loop))
+            if (StoreTrust.TryLoopbackUrl(cached.Loopback ?? StoreTrust.DefaultLoopback, out var loop))
             {
                 // The endpoint's own loopback address is only preferred when it passes the store
                 // probe and reports the same Identity as the server found on the known ports.
@@ -1849,13 +1849,13 @@ public partial class MainWindow : Window
 
             // Ordinary messages are parsed with a 16384-character limit. A null result means the
             // message was too large or not valid.
-            var parsed = BridgeMessage.Parse(raw, 16384);
+            var parsed = BridgeMessage.Parse(raw, BridgeMessage.MaxBytes);
             if (parsed is null)
             {
                 // Print jobs may exceed the 16 KB ceiling of ordinary
                 // messages; only they get the larger one.
-                if (raw is { Length: <= 1404096 } &&
-                    BridgeMessage.Parse(raw, 1404096) is { } p &&
+                if (raw is { Length: <= PrinterBridge.MaxPrintMessageChars } &&
+                    BridgeMessage.Parse(raw, PrinterBridge.MaxPrintMessageChars) is { } p &&
                     BridgeMessage.Str(p, "type", 32) == "print")
                 {
                     // Only messages whose type is "print" get the larger limit; any other
