@@ -41,11 +41,9 @@ namespace Norsania
                 // record is stale. It is dropped and the property is left alone in this pass. The
                 // next Translate call then treats the new text as a fresh source.
                 if (current != orig.shown) { originals.Remove(slot); return null; }
-                // Despite its name, this variable holds the text for whichever language is
-                // current.
-                string en = T(orig.pt);
-                originals[slot] = (orig.pt, en);
-                return en;
+                string translated = T(orig.pt);
+                originals[slot] = (orig.pt, translated);
+                return translated;
             }
             // On first sight, the current text is taken as the Portuguese source. It is recorded
             // even when it is not in the table, with shown equal to source, so later passes can

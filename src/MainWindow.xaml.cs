@@ -611,18 +611,17 @@ public partial class MainWindow : Window
             // If the monitor or client rectangle cannot be read, the current margin is kept.
             return;
         }
-        // The client area's top-left corner in screen pixels. This local hides the origin field
-        // inside this method.
-        var origin = new NativeMethods.POINT();
-        NativeMethods.ClientToScreen(hwnd, ref origin);
+        // The client area's top-left corner in screen pixels.
+        var clientOrigin = new NativeMethods.POINT();
+        NativeMethods.ClientToScreen(hwnd, ref clientOrigin);
 
         var dpi = VisualTreeHelper.GetDpi(this);
         var work = monitor.rcWork;
         var insets = new Thickness(
-            Math.Max(0, work.Left - origin.X) / dpi.DpiScaleX,
-            Math.Max(0, work.Top - origin.Y) / dpi.DpiScaleY,
-            Math.Max(0, origin.X + client.Right - work.Right) / dpi.DpiScaleX,
-            Math.Max(0, origin.Y + client.Bottom - work.Bottom) / dpi.DpiScaleY);
+            Math.Max(0, work.Left - clientOrigin.X) / dpi.DpiScaleX,
+            Math.Max(0, work.Top - clientOrigin.Y) / dpi.DpiScaleY,
+            Math.Max(0, clientOrigin.X + client.Right - work.Right) / dpi.DpiScaleX,
+            Math.Max(0, clientOrigin.Y + client.Bottom - work.Bottom) / dpi.DpiScaleY);
         // Assigning only on change avoids triggering a layout pass for every size message.
         if (Root.Margin != insets) Root.Margin = insets;
     }
@@ -975,24 +974,24 @@ public partial class MainWindow : Window
     void ConfigureWebView()
     {
         core = Browser.CoreWebView2;
-        var settings_ = core.Settings;
+        var webSettings = core.Settings;
 
         // The profile is locked down: no dev tools, no host objects, no browser context menu,
         // status bar, browser shortcuts, autofill or swipe navigation. Web messages stay on
         // because the page talks to the shell through them. With the built-in error page off,
         // failures reach OnNavigationCompleted and the shell's own offline screen.
-        settings_.AreDevToolsEnabled = false;
-        settings_.AreHostObjectsAllowed = false;
-        settings_.IsWebMessageEnabled = true;
-        settings_.AreDefaultContextMenusEnabled = false;
-        settings_.IsStatusBarEnabled = false;
-        settings_.AreBrowserAcceleratorKeysEnabled = false;
-        settings_.IsBuiltInErrorPageEnabled = false;
-        settings_.IsPasswordAutosaveEnabled = false;
-        settings_.IsGeneralAutofillEnabled = false;
-        settings_.IsSwipeNavigationEnabled = false;
-        settings_.IsZoomControlEnabled = true;
-        settings_.AreDefaultScriptDialogsEnabled = true;
+        webSettings.AreDevToolsEnabled = false;
+        webSettings.AreHostObjectsAllowed = false;
+        webSettings.IsWebMessageEnabled = true;
+        webSettings.AreDefaultContextMenusEnabled = false;
+        webSettings.IsStatusBarEnabled = false;
+        webSettings.AreBrowserAcceleratorKeysEnabled = false;
+        webSettings.IsBuiltInErrorPageEnabled = false;
+        webSettings.IsPasswordAutosaveEnabled = false;
+        webSettings.IsGeneralAutofillEnabled = false;
+        webSettings.IsSwipeNavigationEnabled = false;
+        webSettings.IsZoomControlEnabled = true;
+        webSettings.AreDefaultScriptDialogsEnabled = true;
 
         // Restores the saved zoom before the first page loads.
         Browser.ZoomFactor = settings.Zoom;
@@ -1231,11 +1230,11 @@ public partial class MainWindow : Window
         // The splash overlay is Background #101F35, which matches the page
         // loading screen exactly, so the cross-fade stays on one field
         // instead of flashing white between two overlays.
-        var hold = new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(180));
+        var fade = new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(180));
         // Waits for the 180 ms fade of the splash centre before it swaps overlays.
         var done = new TaskCompletionSource();
-        hold.Completed += (_, _) => done.TrySetResult();
-        SplashCenter.BeginAnimation(OpacityProperty, hold);
+        fade.Completed += (_, _) => done.TrySetResult();
+        SplashCenter.BeginAnimation(OpacityProperty, fade);
         await done.Task;
 
         // A cover in the splash color is placed above the page, shown, and
@@ -1806,7 +1805,7 @@ public partial class MainWindow : Window
             await core.ExecuteScriptAsync(CanSwitchScript);
             var done = await Task.WhenAny(waiter.Task, Task.Delay(CanSwitchTimeout));
             // Returns the page's answer if it arrived within CanSwitchTimeout, otherwise null.
-            return ReferenceEquals(done, waiter.Task) ? waiter.Task.Result : (bool?)null;
+            return ReferenceEquals(done, waiter.Task) ? waiter.Task.Result : null;
         }
         catch (Exception ex)
         {
@@ -1884,8 +1883,8 @@ public partial class MainWindow : Window
                     {
                         // Only a JSON true in "ok" allows the switch; a missing or non-boolean
                         // value counts as false.
-                        waiter.TrySetResult(m.TryGetProperty("ok", out var okKind) &&
-                                            okKind.ValueKind == JsonValueKind.True);
+                        waiter.TrySetResult(m.TryGetProperty("ok", out var ok) &&
+                                            ok.ValueKind == JsonValueKind.True);
                     }
                     break;
 
@@ -1960,8 +1959,8 @@ public partial class MainWindow : Window
             // Removes the company's cached endpoint only for a valid id, and saves only when
             // something was removed.
             if (BridgeMessage.Obj(m, "company") is { } gone &&
-                BridgeMessage.Str(gone, "id", 64) is { } doneId &&
-                StoreCache.CompanyIdOk(doneId) && storeCache.Companies.Remove(doneId))
+                BridgeMessage.Str(gone, "id", 64) is { } goneId &&
+                StoreCache.CompanyIdOk(goneId) && storeCache.Companies.Remove(goneId))
             {
                 storeCache.Save();
             }

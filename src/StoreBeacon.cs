@@ -40,7 +40,7 @@ public static class StoreBeacon {
                     if (BridgeMessage.Str(m, "service", 200) != "norsania-local") continue;
                     // GetInt32 throws on a non-integer value such as 1.5; the empty catch below
                     // then skips that packet.
-                    if (!m.TryGetProperty("v", out var mVersion) || mVersion.ValueKind != JsonValueKind.Number || mVersion.GetInt32() != 1) continue;
+                    if (!m.TryGetProperty("v", out var version) || version.ValueKind != JsonValueKind.Number || version.GetInt32() != 1) continue;
                     if (BridgeMessage.Str(m, "company", 64) != pinned.CompanyId) continue;
                     if (!StoreTrust.SameFingerprint(BridgeMessage.Str(m, "fingerprint", 120), pinned.Fingerprint)) continue;
                     if (!m.TryGetProperty("urls", out var urls) || urls.ValueKind != JsonValueKind.Array) continue;
