@@ -793,8 +793,6 @@ public partial class MainWindow : Window
         // Inside fullscreen the real placement is already stamped with the
         // fullscreen geometry, so save the one captured before it was applied.
         NativeMethods.WINDOWPLACEMENT placement;
-        // In fullscreen the live placement already has the fullscreen geometry, so the placement
-        // captured before fullscreen is saved instead.
         if (isFullscreen)
         {
             placement = placementBeforeFullscreen;
@@ -1105,7 +1103,6 @@ public partial class MainWindow : Window
         // so everything stops here instead.
         if (closing)
         {
-            // A late probe must not switch screens or restart timers while closing.
             healthTimer.Stop();
             cloudReturnTimer.Stop();
             retryTimer.Stop();
@@ -1419,8 +1416,6 @@ public partial class MainWindow : Window
                 }
             }
 
-            // In store mode with the store server not answering: if the cloud
-            // answers again, leave store mode.
             if (storeOrigin != null)
             {
                 // Second step, store mode only: if the cloud answers while the store server does
@@ -1602,8 +1597,6 @@ public partial class MainWindow : Window
             .ToList();
         if (await ProbeListAsync(loopbackPorts, fp, ct) is { } self)
         {
-            // Prefer the endpoint's own loopback address, but only when the
-            // very same server identity answers there.
             if (StoreTrust.TryLoopbackUrl(cached.Loopback ?? StoreTrust.DefaultLoopback, out var loop))
             {
                 // The endpoint's own loopback address is only preferred when it passes the store
@@ -1977,9 +1970,7 @@ public partial class MainWindow : Window
         // fingerprint may be refreshed.
         if (fromStore)
         {
-            // Messages from the store page can only refresh a company that is already known and
-            // whose fingerprint matches. The stored fingerprint is kept, so the store page cannot
-            // change the pin.
+            // The stored fingerprint is kept, so the store page cannot change the pin.
             if (existing is null || !StoreTrust.SameFingerprint(existing.Fingerprint, ep.Fingerprint))
                 return;
             ep.Fingerprint = existing.Fingerprint;
@@ -2014,8 +2005,6 @@ public partial class MainWindow : Window
         // refreshed.
         if (fromStore && id != storeCache.LastCompany) return;
 
-        // From the store page this can only refresh the company that is already the last one, not
-        // switch to another.
         storeCache.LastCompany = id;
         // Without a name in the message, the store page keeps the remembered name, while the cloud
         // clears it.
@@ -2186,7 +2175,6 @@ public partial class MainWindow : Window
         // The deferral holds the download while the dialog is posted to the dispatcher and open;
         // the finally block always completes it.
         var deferral = args.GetDeferral();
-        // The deferral keeps the download waiting while the save dialog is open.
         Dispatcher.BeginInvoke(new Action(() =>
         {
             try
@@ -2600,8 +2588,6 @@ public partial class MainWindow : Window
         // Reopen the popup so one already showing gives up its topmost slot
         // instead of staying frozen over the menus.
         ToastPopup.IsOpen = false;
-        // Closing and opening the popup again lets a toast that is already showing give up its
-        // topmost slot.
         ToastPopup.IsOpen = true;
         toastTimer.Stop();
         toastTimer.Start();
@@ -2685,8 +2671,6 @@ public partial class MainWindow : Window
                         // Release the single-instance claim first, or the new
                         // process would just activate this one.
                         ((App)Application.Current).ReleaseSingleInstance();
-                        // The single-instance claim is released before the new process starts, or
-                        // the new process would only activate this one.
                         Process.Start(new ProcessStartInfo(exe) { UseShellExecute = false });
                     }
                 }

@@ -150,8 +150,6 @@ public sealed class PrinterBridge
 
         // Destino: o da mensagem (PDV escolheu) ou, na falta dele, o padrão salvo.
         var target = BridgeMessage.Str(m, "printer", 300);
-        // The printer named in the message wins, and the saved PrinterId is used only when that
-        // field is empty.
         if (string.IsNullOrEmpty(target)) target = LoadConfig().PrinterId;
         if (string.IsNullOrEmpty(target)) throw new PrinterException("Nenhuma impressora térmica escolhida. Escolha a impressora nas configurações de impressão.");
         if (!PrinterTarget.TryParse(target, out var kind, out var value))
