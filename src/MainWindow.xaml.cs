@@ -1970,9 +1970,9 @@ public partial class MainWindow : Window
         // fingerprint may be refreshed.
         if (fromStore)
         {
-            // The stored fingerprint is kept, so the store page cannot change the pin.
             if (existing is null || !StoreTrust.SameFingerprint(existing.Fingerprint, ep.Fingerprint))
                 return;
+            // The stored fingerprint is kept, so the store page cannot change the pin.
             ep.Fingerprint = existing.Fingerprint;
         }
 
